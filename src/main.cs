@@ -16,7 +16,7 @@ public sealed class Result { public string Directory; public string[] Files; pub
 
 public static class Pack
 {
-    public const long VolumeBytes = 24L * 1024 * 1024;
+    public const long SplitBytes = 24L * 1024 * 1024;
     public const long LimitBytes = 400L * 1024 * 1024;
 
     public static void Commit(string staging, string final, CancellationToken token)
@@ -33,7 +33,7 @@ public static class Pack
     static bool Within(string child,string parent)
     {
         return string.Equals(child,parent,StringComparison.OrdinalIgnoreCase) ||
-            child.StartsWith(parent.TrimEnd('\\') + "\\",StringComparison.OrdinalIgnoreCase);
+            child.StartsWith(parent.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase);
     }
 
     public static List<Item> Scan(string[] paths,string output,CancellationToken token)
@@ -52,7 +52,7 @@ public static class Pack
             if(isDir) foreach(var child in Directory.GetFileSystemEntries(p).OrderBy(x=>x,StringComparer.OrdinalIgnoreCase)) add(child,name+"/"+Path.GetFileName(child));
         };
         foreach(var input in paths){
-            string p=Path.GetFullPath(input).TrimEnd('\\');
+            string p=Path.GetFullPath(input).TrimEnd(Path.DirectorySeparatorChar);
             if(Directory.Exists(p) && Within(Path.GetFullPath(output),p)) throw new IOException("保存位置不能在待压缩文件夹内，请选择其他位置。");
             string name=Path.GetFileName(p); if(string.IsNullOrEmpty(name)||name.Contains(":")) throw new IOException("请勿直接选择磁盘根目录。"); add(p,name);
         }
@@ -106,12 +106,12 @@ public static class Pack
                         using(var stream=entry.Open()) if(Hash(stream)!=hashes[entry.FullName]) throw new IOException("压缩包内容核验失败："+entry.FullName);
                 }
             var files=new List<string>();
-            if(size<=VolumeBytes) files.Add(zip);
+            if(size<=SplitBytes) files.Add(zip);
             else {
                 using(var input=File.OpenRead(zip)){ byte[] b=new byte[128*1024]; int number=1;
                     while(input.Position<input.Length){ token.ThrowIfCancellationRequested();
                         string file=zip+"."+(number++).ToString("D3"); files.Add(file);
-                        using(var volume=new FileStream(file,FileMode.CreateNew)){ long left=VolumeBytes; while(left>0){ token.ThrowIfCancellationRequested(); int read=input.Read(b,0,(int)Math.Min((long)b.Length,left)); if(read==0)break; volume.Write(b,0,read); left-=read; }}
+                        using(var volume=new FileStream(file,FileMode.CreateNew)){ long left=SplitBytes; while(left>0){ token.ThrowIfCancellationRequested(); int read=input.Read(b,0,(int)Math.Min((long)b.Length,left)); if(read==0)break; volume.Write(b,0,read); left-=read; }}
                         progress.Report(new Update(85+(int)(input.Position*12/size),"正在生成分卷："+Path.GetFileName(file)));
                     }}
                 File.Delete(zip);

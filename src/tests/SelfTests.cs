@@ -64,9 +64,11 @@ namespace SubmissionCompressor {
                 catch (OperationCanceledException) { highCancel = true; }
             }
             Check(highCancel, "高压缩取消失败");
-            bool inside = false, duplicate = false, cancelled = false, tooLarge = false;
+            bool inside = false, subfolder = false, duplicate = false, cancelled = false, tooLarge = false;
             try { Pack.Run(new[] { source }, source, "不应输出", CancellationToken.None, quiet); }
             catch (IOException) { inside = true; }
+            try { Pack.Run(new[] { source }, Path.Combine(source, "空目录"), "不应输出", CancellationToken.None, quiet); }
+            catch (IOException) { subfolder = true; }
             try { Pack.Run(new[] { source, source }, output, "重复", CancellationToken.None, quiet); }
             catch (IOException) { duplicate = true; }
             using (var cancel = new CancellationTokenSource()) {
@@ -75,7 +77,7 @@ namespace SubmissionCompressor {
             }
             try { Pack.Run(new[] { source }, output, "超限", CancellationToken.None, quiet, 1024); }
             catch (IOException) { tooLarge = true; }
-            Check(inside && duplicate && cancelled && tooLarge, "边界检查失败");
+            Check(inside && subfolder && duplicate && cancelled && tooLarge, "边界检查失败");
             Check(!Directory.GetDirectories(output, ".投稿压缩临时-*").Any(), "失败后残留临时目录");
             Check(File.Exists(small.Files[0]), "原结果被覆盖");
             Check(File.ReadAllBytes(Path.Combine(source, "不可压缩.bin")).SequenceEqual(random), "源文件发生改变");
