@@ -83,11 +83,11 @@ namespace SubmissionCompressor {
                 string listFile = Path.Combine(workRoot, "输入清单.txt");
                 File.WriteAllLines(listFile, Directory.GetFileSystemEntries(inputs).Select(Path.GetFileName), new UTF8Encoding(false));
                 progress.Report(new Update(30, "正在高压缩（7z / LZMA2），耗时取决于文件内容…"));
-                Execute("a -t7z -mx=9 -m0=LZMA2 -md=64m -mfb=273 -ms=on -mmt=2 -bsp0 -sccUTF-8 -scsUTF-8 -spd " + Quote(archive) + " " + Quote("@" + listFile), inputs, archive, token,  400L * 1024 * 1024);
+                Execute("a -t7z -mx=9 -m0=LZMA2 -md=64m -mfb=273 -ms=on -mmt=2 -bsp0 -sccUTF-8 -scsUTF-8 -spd " + Quote(archive) + " " + Quote("@" + listFile), inputs, archive, token, Pack.LimitBytes);
                 long size = new FileInfo(archive).Length;
-                if (size > 400L * 1024 * 1024) throw new IOException("压缩后超过官网单次 400 MiB 限制，请减少内容或使用外部下载链接。");
+                if (size > Pack.LimitBytes) throw new IOException("压缩后超过官网单次 400 MiB 限制，请减少内容或使用外部下载链接。");
                 progress.Report(new Update(80, "正在测试 7z 压缩包完整性…"));
-                Execute("t -bsp0 -sccUTF-8 " + Quote(archive), inputs, null, token, 400L * 1024 * 1024);
+                Execute("t -bsp0 -sccUTF-8 " + Quote(archive), inputs, null, token, Pack.LimitBytes);
                 Directory.Delete(inputs, true); File.Delete(listFile);
                 var split = new System.Collections.Generic.List<string>();
                 if (size <= Pack.SplitBytes) split.Add(archive);
@@ -122,7 +122,7 @@ namespace SubmissionCompressor {
 
         public static void ExtractForTest(string archive, string output) {
             Directory.CreateDirectory(output);
-            Execute("x -y -bsp0 -sccUTF-8 -o" + Quote(output) + " " + Quote(archive), output, null, CancellationToken.None, 400L * 1024 * 1024);
+            Execute("x -y -bsp0 -sccUTF-8 -o" + Quote(output) + " " + Quote(archive), output, null, CancellationToken.None, Pack.LimitBytes);
         }
     }
 }

@@ -112,7 +112,7 @@ namespace SubmissionCompressor
             start.Enabled=false; cancel.Enabled=true; open.Enabled=false; progress.Value=0; resultFolder=null;
             try {
                 Progress<Update> reporter=new Progress<Update>(Update);
-                Result result=await Task.Run(()=>high?HighCompression.Run(paths,destination,archiveName,token,reporter):Pack.Run(paths,destination,archiveName,token,reporter,419430400L));
+                Result result=await Task.Run(()=>high?HighCompression.Run(paths,destination,archiveName,token,reporter):Pack.Run(paths,destination,archiveName,token,reporter,Pack.LimitBytes));
                 resultFolder=result.Directory; open.Enabled=true;
                 status.Text="完成 · "+result.Files.Length+" 个文件，共 "+(result.Bytes/1048576D).ToString("0.00")+" MiB。上传时请选择全部 "+result.Files.Length+" 个文件。";
             }catch(OperationCanceledException){ status.Text="已取消，本次临时文件已清理。"; progress.Value=0;
