@@ -111,7 +111,7 @@ public static class Pack
                 using(var input=File.OpenRead(zip)){ byte[] b=new byte[128*1024]; int number=1;
                     while(input.Position<input.Length){ token.ThrowIfCancellationRequested();
                         string file=zip+"."+(number++).ToString("D3"); files.Add(file);
-                        using(var volume=new FileStream(file,FileMode.CreateNew)){ long left=SplitBytes; while(left>0){ token.ThrowIfCancellationRequested(); int read=input.Read(b,0,(int)Math.Min((long)b.Length,left)); if(read==0)break; volume.Write(b,0,read); left-=read; }}
+                        using(var volume=new FileStream(file,FileMode.CreateNew)){ long left=SplitBytes; while(left>0){ token.ThrowIfCancellationRequested(); int read=input.Read(b,0,(int)Math.Min(b.Length,left)); if(read==0)break; volume.Write(b,0,read); left-=read; }}
                         progress.Report(new Update(85+(int)(input.Position*12/size),"正在生成分卷："+Path.GetFileName(file)));
                     }}
                 File.Delete(zip);
@@ -126,7 +126,7 @@ public static class Pack
 }
 
 public sealed class StyledButton : Button {
-    protected override void OnPaint(System.Windows.Forms.PaintEventArgs e)
+    protected override void OnPaint(PaintEventArgs e)
     {
         if(Enabled){ base.OnPaint(e); return; }
         e.Graphics.Clear(Color.FromArgb(15,38,51));
