@@ -34,13 +34,11 @@ namespace SubmissionCompressor
             Font = new Font("Microsoft YaHei UI", 10F);
             BackColor = BackgroundColor; ForeColor = TextColor;
             StartPosition = FormStartPosition.CenterScreen;
-            MinimumSize = new Size(720, 690); Size = new Size(850, 800);
-            AutoScaleMode = AutoScaleMode.Dpi; Height = 850;
-            MinimumSize = new Size(720, 740);
+            MinimumSize = new Size(720, 740); Size = new Size(850, 850);
+            AutoScaleMode = AutoScaleMode.Dpi;
             TableLayoutPanel root = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 11, Padding = new Padding(28) };
             Controls.Add(root);
-            foreach (RowStyle row in new[]{new RowStyle(SizeType.Absolute,46),new RowStyle(SizeType.Absolute,55),new RowStyle(SizeType.Absolute,42),new RowStyle(SizeType.Percent,100),new RowStyle(SizeType.Absolute,42),new RowStyle(SizeType.Absolute,60),new RowStyle(SizeType.Absolute,72),new RowStyle(SizeType.Absolute,28),new RowStyle(SizeType.Absolute,60),new RowStyle(SizeType.Absolute,53)}) root.RowStyles.Add(row);
-            root.RowStyles.Insert(7, new RowStyle(SizeType.Absolute,50));
+            foreach (RowStyle row in new[]{new RowStyle(SizeType.Absolute,46),new RowStyle(SizeType.Absolute,55),new RowStyle(SizeType.Absolute,42),new RowStyle(SizeType.Percent,100),new RowStyle(SizeType.Absolute,42),new RowStyle(SizeType.Absolute,60),new RowStyle(SizeType.Absolute,72),new RowStyle(SizeType.Absolute,50),new RowStyle(SizeType.Absolute,28),new RowStyle(SizeType.Absolute,60),new RowStyle(SizeType.Absolute,53)}) root.RowStyles.Add(row);
             root.Controls.Add(Label("投稿压缩助手", 23, TextColor));
             root.Controls.Add(Label("7z 高压缩 / ZIP 通用格式；超过 24 MiB 自动分卷，单次最多 400 MiB。\n高压缩更耗时；已压缩的 EXE、视频等不一定能明显缩小。", 10, MutedColor));
             FlowLayoutPanel add = Flow();
