@@ -41,9 +41,9 @@ namespace SubmissionCompressor {
             Check(split.Files.Length == 2, "应生成两卷");
             Check(new FileInfo(split.Files[0]).Length == Pack.SplitBytes, "首卷不是 24 MiB");
             string joined = Path.Combine(runDir, "还原.zip");
-            using (var output1 = File.Create(joined))
+            using (var target = File.Create(joined))
                 foreach (string part in split.Files)
-                    using (var input = File.OpenRead(part)) input.CopyTo(output1);
+                    using (var input = File.OpenRead(part)) input.CopyTo(target);
             using (var archive = ZipFile.OpenRead(joined)) {
                 using (var stream = archive.GetEntry("源文件/不可压缩.bin").Open())
                 using (var memory = new MemoryStream()) {
